@@ -20,5 +20,16 @@ namespace Licensing
                 return defaultInstance;
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(LicenseManager.LicenseServerUrl)]
+        public string ServerUrl
+        {
+            get
+            {
+                return ((string)(this["ServerUrl"]));
+            }
+        }
     }
 }

@@ -16,10 +16,10 @@ namespace Licensing
     /// </summary>
     static class LicenseManager
     {
-        private const string ActivationFileName = "aktywacja.dat";
+        internal const string ActivationFileName = "aktywacja.dat";
 
-        private const string SecretKey = "YOUR_SECRET_KEY_HERE";
-        private const string LicenseServerUrl = "https://licensing.example";
+        internal const string SecretKey = "YOUR_SECRET_KEY_HERE";
+        internal const string LicenseServerUrl = "https://licensing.example";
 
         private static string activationCode = null;
         private static bool isActivated = false;
