@@ -12,6 +12,8 @@ using Licensing;
 using Licensing.Resources;
 using Xunit;
 
+// The licence state and the data folder are shared, and under Mono the windows, their timers and the
+// WinForms synchronization context belong to the thread that made them: one test at a time, on one thread.
 [assembly: CollectionBehavior(DisableTestParallelization = true, MaxParallelThreads = 1)]
 
 /// <summary>
