@@ -68,7 +68,7 @@ namespace Licensing
             scanTimer.Tick += RunScan;
             Shown += (s, e) =>
             {
-                if (!string.IsNullOrEmpty(inputFile)) PdfCropMarks.AddMarksToPdf(inputFile);
+                if (!string.IsNullOrEmpty(inputFile) && !PdfCropMarks.AddMarksToPdf(inputFile)) MessageBox.Show(Resources.StringTable.Text364() + inputFile, Resources.StringTable.Text28(), MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 CheckForUpdates(false);
             };
         }
@@ -107,7 +107,7 @@ namespace Licensing
                 string rule = row.Cells[Resources.StringTable.Text20()].Value?.ToString();
                 if (string.IsNullOrEmpty(rule)) continue;
                 foreach (string file in Directory.GetFiles(folder, rule))
-                    if (markedFiles.Add(file)) PdfCropMarks.AddMarksToPdf(file);
+                    if (markedFiles.Add(file) && !PdfCropMarks.AddMarksToPdf(file)) markedFiles.Remove(file);
             }
             scanTimer.Start();
         }

@@ -130,7 +130,7 @@ namespace Licensing
                     ParentDialog.DialogResult = DialogResult.OK;
                     ParentDialog.Close();
                 }
-                catch { }
+                catch (Exception ex) { MessageBox.Show(Resources.StringTable.Text365() + ex.Message, Resources.StringTable.Text28(), MessageBoxButtons.OK, MessageBoxIcon.Hand); }
             }
         }
 

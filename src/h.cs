@@ -33,8 +33,9 @@ namespace Licensing
 
         /// <summary>
         /// Dodaje znaczniki krojenia do każdej strony pliku PDF i zapisuje go w miejscu.
+        /// Zwraca false, gdy pliku nie udało się otworzyć lub zapisać.
         /// </summary>
-        public static void AddMarksToPdf(string filePath)
+        public static bool AddMarksToPdf(string filePath)
         {
             try
             {
@@ -56,10 +57,12 @@ namespace Licensing
                     }
                     document.Save(filePath);
                 }
+                return true;
             }
             catch 
             {
-                // Pominięcie cichej awarii
+                // Znaczniki nie zostały dodane
+                return false;
             }
         }
 

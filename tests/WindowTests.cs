@@ -10,6 +10,25 @@ using Xunit;
 public class WindowTests
 {
     [Fact]
+    public void FileGivenOnTheCommandLineGetsItsMarksOrAMessage()
+    {
+        string good = MarksTests.MakePdf(Path.GetTempFileName(), 1189, 841), bad = Path.GetTempFileName();
+        try
+        {
+            var before = File.ReadAllBytes(good);
+            using (var ui = new Answerer(Answerer.Clicks("OK")))
+            {
+                using (Ui.ShowMainWindow(good)) Ui.Pump(() => ui.Shown.Count > 0, 1000);
+                Assert.Empty(ui.Shown);
+                Assert.NotEqual(before, File.ReadAllBytes(good));
+                using (Ui.ShowMainWindow(bad)) Assert.True(Ui.Pump(() => ui.Shown.Count > 0));
+                Assert.Equal(StringTable.Text28() + "\n" + StringTable.Text364() + bad, ui.Shown[0]);
+            }
+        }
+        finally { Ui.Delete(good, bad); }
+    }
+
+    [Fact]
     public void ToggleScansTheDataFolderAndMarksMatchingFilesOnceUntilStopped()
     {
         string[] files = new[] { "scan_a.pdf", "scan_b.pdf", "scan_c.pdf", "other.pdf" }.Select(name => Path.Combine(Ui.DataDirectory, name)).ToArray();
@@ -21,6 +40,7 @@ public class WindowTests
                 var unmarked = File.ReadAllBytes(MarksTests.MakePdf(files[3], 1189, 841));
                 Ui.Find<DataGridView>(window).Rows.Add("", "", "scan_*.pdf");
                 var toggle = Ui.Find<Button>(window, b => b.Text == StringTable.Text68());
+                File.WriteAllText(files[1], "%PDF-1.4"); // still being copied when the scan starts
 
                 toggle.PerformClick();
                 Assert.Equal(StringTable.Text300(), toggle.Text);
@@ -78,6 +98,14 @@ public class WindowTests
         List<string> listed = null, shown = null;
         try
         {
+            using (var window = Ui.ShowMainWindow())
+            using (new FileStream(settings, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            using (var ui = new Answerer(dialog => { Answerer.Click(dialog, StringTable.Text357()); dialog.Close(); }, Answerer.Clicks("OK")))
+            {
+                Answerer.Click(window, StringTable.Text353());
+                Assert.StartsWith(StringTable.Text28() + "\n" + StringTable.Text365(), ui.Shown[1]);
+            }
+
             using (var window = Ui.ShowMainWindow())
             using (new Answerer(dialog =>
                 {

@@ -109,5 +109,7 @@ namespace Licensing.Resources
         internal static string Text361() => nameof(Text361);
         internal static string Text362() => nameof(Text362);
         internal static string Text363() => nameof(Text363);
+        internal static string Text364() => nameof(Text364);
+        internal static string Text365() => nameof(Text365);
     }
 }
