@@ -83,10 +83,10 @@ namespace Licensing
             double baseWidth = (rotation == 90 || rotation == 270) ? pageHeight : pageWidth;
             double baseHeight = (rotation == 90 || rotation == 270) ? pageWidth : pageHeight;
             
-            double tileOverlap = 14.173228346456694; // 5 mm
-            double zeroXAbsolute = 85.03937007874016; // 3 cm
-            double tileWidth = 510.236220472441;     // 18 cm
-            double tileHeight = 841.8897637795277;   // 29.7 cm
+            double tileOverlap = OverlapMm * PointsPerMm;
+            double zeroXAbsolute = MarginMm * PointsPerMm;
+            double tileWidth = TileWidthMm * PointsPerMm;
+            double tileHeight = TileHeightMm * PointsPerMm;
 
             // Grubość linii: 0.5 punktu, szary kolor dyskretny
             XPen pen = new XPen(XColors.DimGray, 0.5);
