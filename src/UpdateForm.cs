@@ -75,14 +75,14 @@ namespace Licensing
 
             internal void OnOkClick(object sender, EventArgs e)
             {
-                var v = NameTextBox.Text.Trim().ToLower().Replace(Resources.StringTable.Text174(), Resources.StringTable.Text10());
-                if (!string.IsNullOrEmpty(v))
+                var name = NameTextBox.Text.Trim().ToLower().Replace(Resources.StringTable.Text174(), Resources.StringTable.Text10());
+                if (!string.IsNullOrEmpty(name))
                 {
-                    Owner.RegisterName(v);
-                    Owner.rulesGrid.Rows[RowIndex].Cells[Resources.StringTable.Text8()].Value = v;
-                    var pr = Owner.rulesGrid.Rows[RowIndex].Cells[Resources.StringTable.Text6()].Value?.ToString() ?? Resources.StringTable.Text10();
-                    var rm = Owner.rulesGrid.Rows[RowIndex].Cells[Resources.StringTable.Text20()].Value?.ToString() ?? Resources.StringTable.Text21();
-                    Owner.rulesGrid.Rows[RowIndex].Cells[Resources.StringTable.Text20()].Value = Owner.ComposeRule(pr, v, rm);
+                    Owner.RegisterName(name);
+                    Owner.rulesGrid.Rows[RowIndex].Cells[Resources.StringTable.Text8()].Value = name;
+                    var prefix = Owner.rulesGrid.Rows[RowIndex].Cells[Resources.StringTable.Text6()].Value?.ToString() ?? Resources.StringTable.Text10();
+                    var rule = Owner.rulesGrid.Rows[RowIndex].Cells[Resources.StringTable.Text20()].Value?.ToString() ?? Resources.StringTable.Text21();
+                    Owner.rulesGrid.Rows[RowIndex].Cells[Resources.StringTable.Text20()].Value = Owner.ComposeRule(prefix, name, rule);
                 }
                 EditDialog.DialogResult = DialogResult.OK;
             }
@@ -197,11 +197,11 @@ namespace Licensing
                     var content = new StringContent(Resources.StringTable.Text322(), Encoding.UTF8, Resources.StringTable.Text288());
                     var response = await client.PostAsync(Resources.StringTable.Text292(), content);
                     var body = await response.Content.ReadAsStringAsync();
-                    using (JsonDocument d = JsonDocument.Parse(body))
+                    using (JsonDocument json = JsonDocument.Parse(body))
                     {
-                        var latest = d.RootElement.GetProperty(Resources.StringTable.Text323()).GetString();
-                        var url = d.RootElement.GetProperty(Resources.StringTable.Text324()).GetString();
-                        var notes = d.RootElement.GetProperty(Resources.StringTable.Text325()).GetString();
+                        var latest = json.RootElement.GetProperty(Resources.StringTable.Text323()).GetString();
+                        var url = json.RootElement.GetProperty(Resources.StringTable.Text324()).GetString();
+                        var notes = json.RootElement.GetProperty(Resources.StringTable.Text325()).GetString();
                         var current = new Version(Resources.StringTable.Text326());
                         if (new Version(latest) > current && !string.IsNullOrWhiteSpace(url))
                         {
