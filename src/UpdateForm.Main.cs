@@ -47,7 +47,7 @@ namespace Licensing
             toggleButton = new Button { Text = Resources.StringTable.Text68(), AutoSize = true };
             toggleButton.Click += toggle.OnToggleClick;
             var updateButton = new Button { Text = Resources.StringTable.Text351(), AutoSize = true };
-            updateButton.Click += toggle.OnRefreshClick;
+            updateButton.Click += toggle.OnCheckUpdatesClick;
             var licenseButton = new Button { Text = Resources.StringTable.Text352(), AutoSize = true };
             licenseButton.Click += (s, e) => ShowLicenseDialog();
             var settingsButton = new Button { Text = Resources.StringTable.Text353(), AutoSize = true };
@@ -134,19 +134,19 @@ namespace Licensing
 
         private void ShowLicenseDialog()
         {
-            var handlers = new ProgressDialogHandlers();
+            var handlers = new LicenseDialogHandlers();
             var dialog = new Form { Text = Resources.StringTable.Text352(), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false };
             handlers.Dialog = dialog;
             handlers.StatusLabel = new Label { Left = 20, Top = 20, AutoSize = true, MaximumSize = new Size(445, 0) };
-            handlers.InstallButton = new Button { Text = Resources.StringTable.Text297(), Left = 20, Width = 445, Height = 35 };
-            handlers.InstallButton.Click += handlers.OnInstallClick;
-            handlers.RemindButton = new Button { Text = Resources.StringTable.Text354(), Left = 20, Width = 445, Height = 35 };
-            handlers.RemindButton.Click += (s, e) => dialog.Close();
-            handlers.CloseButton = new Button { Text = Resources.StringTable.Text355(), Left = 20, Width = 445, Height = 35 };
-            handlers.CloseButton.Click += handlers.OnCloseClick;
-            handlers.InstallAction = handlers.RefreshStatusText;
+            handlers.RefreshButton = new Button { Text = Resources.StringTable.Text297(), Left = 20, Width = 445, Height = 35 };
+            handlers.RefreshButton.Click += handlers.OnRefreshClick;
+            handlers.CloseButton = new Button { Text = Resources.StringTable.Text354(), Left = 20, Width = 445, Height = 35 };
+            handlers.CloseButton.Click += (s, e) => dialog.Close();
+            handlers.ResetButton = new Button { Text = Resources.StringTable.Text355(), Left = 20, Width = 445, Height = 35 };
+            handlers.ResetButton.Click += handlers.OnResetClick;
+            handlers.StatusChangedAction = handlers.RefreshStatusText;
             handlers.RefreshStatusText();
-            dialog.Controls.AddRange(new Control[] { handlers.StatusLabel, handlers.InstallButton, handlers.RemindButton, handlers.CloseButton });
+            dialog.Controls.AddRange(new Control[] { handlers.StatusLabel, handlers.RefreshButton, handlers.CloseButton, handlers.ResetButton });
             dialog.Load += handlers.LayoutDialog;
             dialog.Show(this);
         }

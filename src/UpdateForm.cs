@@ -16,7 +16,7 @@ namespace Licensing
     {
         private sealed partial class ToggleHandlers
         {
-            internal void OnRefreshClick(object sender, EventArgs e) => Owner.CheckForUpdates(true);
+            internal void OnCheckUpdatesClick(object sender, EventArgs e) => Owner.CheckForUpdates(true);
 
             internal void OnToggleClick(object sender, EventArgs e)
             {
@@ -25,14 +25,14 @@ namespace Licensing
             }
         }
 
-        private sealed class ProgressDialogHandlers
+        private sealed class LicenseDialogHandlers
         {
             public Form Dialog;
             public Label StatusLabel;
-            public Button InstallButton;
-            public Button RemindButton;
+            public Button RefreshButton;
             public Button CloseButton;
-            public Action InstallAction;
+            public Button ResetButton;
+            public Action StatusChangedAction;
 
             internal void RefreshStatusText()
             {
@@ -40,28 +40,28 @@ namespace Licensing
                 StatusLabel.Text = Resources.StringTable.Text303() + LicenseManager.GetActivationCode() + Resources.StringTable.Text221() + remaining;
             }
 
-            internal void LayoutDialog(object sender, EventArgs e) { InstallButton.Top = StatusLabel.Bottom + 25; RemindButton.Top = InstallButton.Bottom + 10; CloseButton.Top = RemindButton.Bottom + 10; Dialog.ClientSize = new Size(485, CloseButton.Bottom + 20); }
+            internal void LayoutDialog(object sender, EventArgs e) { RefreshButton.Top = StatusLabel.Bottom + 25; CloseButton.Top = RefreshButton.Bottom + 10; ResetButton.Top = CloseButton.Bottom + 10; Dialog.ClientSize = new Size(485, ResetButton.Bottom + 20); }
 
-            internal void OnInstallClick(object sender, EventArgs e)
+            internal void OnRefreshClick(object sender, EventArgs e)
             {
-                InstallButton.Enabled = false;
-                InstallButton.Text = Resources.StringTable.Text304();
+                RefreshButton.Enabled = false;
+                RefreshButton.Text = Resources.StringTable.Text304();
                 Application.DoEvents();
                 if (LicenseManager.RefreshActivation())
                 {
-                    InstallAction();
-                    InstallButton.Top = StatusLabel.Bottom + 25; RemindButton.Top = InstallButton.Bottom + 10; CloseButton.Top = RemindButton.Bottom + 10; Dialog.ClientSize = new Size(485, CloseButton.Bottom + 20);
+                    StatusChangedAction();
+                    RefreshButton.Top = StatusLabel.Bottom + 25; CloseButton.Top = RefreshButton.Bottom + 10; ResetButton.Top = CloseButton.Bottom + 10; Dialog.ClientSize = new Size(485, ResetButton.Bottom + 20);
                     MessageBox.Show(Resources.StringTable.Text305(), Resources.StringTable.Text202(), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 else { MessageBox.Show(Resources.StringTable.Text306(), Resources.StringTable.Text307(), MessageBoxButtons.OK, MessageBoxIcon.Error); }
-                InstallButton.Text = Resources.StringTable.Text297(); InstallButton.Enabled = true;
+                RefreshButton.Text = Resources.StringTable.Text297(); RefreshButton.Enabled = true;
             }
 
-            internal void OnCloseClick(object sender, EventArgs e)
+            internal void OnResetClick(object sender, EventArgs e)
             {
                 if (MessageBox.Show(Resources.StringTable.Text308(), Resources.StringTable.Text309(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
                 Dialog.Hide();
-                if (LicenseManager.ResetActivation()) { InstallAction(); Dialog.Show(); }
+                if (LicenseManager.ResetActivation()) { StatusChangedAction(); Dialog.Show(); }
                 else Dialog.Close();
             }
         }
