@@ -19,7 +19,7 @@ namespace Licensing
         private readonly string settingsPath = Path.Combine(DataDirectory, Resources.StringTable.Text350());
         private string firstPrinter;
         private string secondPrinter;
-        private string thirdSetting;
+        private string watchedFolder;
         private readonly List<string> excludedPrinters = new List<string>();
 
         private bool isRunning;
@@ -101,7 +101,7 @@ namespace Licensing
 
         private void RunScan(object sender, EventArgs e)
         {
-            string folder = !string.IsNullOrEmpty(thirdSetting) && Directory.Exists(thirdSetting) ? thirdSetting : DataDirectory;
+            string folder = !string.IsNullOrEmpty(watchedFolder) && Directory.Exists(watchedFolder) ? watchedFolder : DataDirectory;
             foreach (DataGridViewRow row in rulesGrid.Rows)
             {
                 string rule = row.Cells[Resources.StringTable.Text20()].Value?.ToString();
@@ -121,7 +121,7 @@ namespace Licensing
             {
                 if (line.StartsWith(Resources.StringTable.Text313())) firstPrinter = line.Substring(Resources.StringTable.Text313().Length);
                 else if (line.StartsWith(Resources.StringTable.Text314())) secondPrinter = line.Substring(Resources.StringTable.Text314().Length);
-                else if (line.StartsWith(Resources.StringTable.Text315())) thirdSetting = line.Substring(Resources.StringTable.Text315().Length);
+                else if (line.StartsWith(Resources.StringTable.Text315())) watchedFolder = line.Substring(Resources.StringTable.Text315().Length);
                 else if (line.StartsWith(Resources.StringTable.Text316()))
                 {
                     excludedPrinters.Clear();
@@ -162,7 +162,7 @@ namespace Licensing
                 foreach (string printer in GetAvailablePrinters()) { handler.FirstComboBox.Items.Add(printer); handler.SecondComboBox.Items.Add(printer); }
                 if (firstPrinter != null && handler.FirstComboBox.Items.Contains(firstPrinter)) handler.FirstComboBox.Text = firstPrinter;
                 if (secondPrinter != null && handler.SecondComboBox.Items.Contains(secondPrinter)) handler.SecondComboBox.Text = secondPrinter;
-                handler.ThirdComboBox = new ComboBox { Left = 150, Top = 85, Width = 235, Text = thirdSetting };
+                handler.FolderComboBox = new ComboBox { Left = 150, Top = 85, Width = 235, Text = watchedFolder };
                 var printersButton = new Button { Text = Resources.StringTable.Text356(), Left = 15, Top = 150, Width = 180 };
                 printersButton.Click += handler.OnPrintersClick;
                 var saveButton = new Button { Text = Resources.StringTable.Text357(), Left = 205, Top = 150, Width = 180 };
@@ -171,7 +171,7 @@ namespace Licensing
                 {
                     new Label { Text = Resources.StringTable.Text361(), Left = 15, Top = 18, AutoSize = true }, handler.FirstComboBox,
                     new Label { Text = Resources.StringTable.Text362(), Left = 15, Top = 53, AutoSize = true }, handler.SecondComboBox,
-                    new Label { Text = Resources.StringTable.Text363(), Left = 15, Top = 88, AutoSize = true }, handler.ThirdComboBox,
+                    new Label { Text = Resources.StringTable.Text363(), Left = 15, Top = 88, AutoSize = true }, handler.FolderComboBox,
                     printersButton, saveButton
                 });
                 dialog.ShowDialog(this);

@@ -94,7 +94,7 @@ namespace Licensing
             public Form ParentDialog;
             public ComboBox FirstComboBox;
             public ComboBox SecondComboBox;
-            public ComboBox ThirdComboBox;
+            public ComboBox FolderComboBox;
 
             internal void OnPrintersClick(object sender, EventArgs e)
             {
@@ -116,14 +116,14 @@ namespace Licensing
             {
                 Owner.firstPrinter = FirstComboBox.Text;
                 Owner.secondPrinter = SecondComboBox.Text;
-                Owner.thirdSetting = ThirdComboBox.Text;
+                Owner.watchedFolder = FolderComboBox.Text;
                 try
                 {
                     File.WriteAllLines(Owner.settingsPath, new[]
                     {
                         Resources.StringTable.Text313() + Owner.firstPrinter,
                         Resources.StringTable.Text314() + Owner.secondPrinter,
-                        Resources.StringTable.Text315() + Owner.thirdSetting,
+                        Resources.StringTable.Text315() + Owner.watchedFolder,
                         Resources.StringTable.Text316() + string.Join(Resources.StringTable.Text278(), Owner.excludedPrinters)
                     });
                     Owner.ReloadSettings();
